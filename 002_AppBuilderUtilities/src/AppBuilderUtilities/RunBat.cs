@@ -1,0 +1,53 @@
+namespace AppBuilder
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Threading;
+    
+    public class RunBat
+    {
+        public static string RunExecutableFileWithArguments(string fullFileName, string arguments, int expectedExitCode)
+        {
+            if (!File.Exists(fullFileName))
+            {
+                throw new Exception($"File:  {fullFileName} does not exist");
+            }
+
+            Process appProcessID;
+            try
+            {
+                appProcessID = Process.Start(fullFileName, arguments);
+            }
+            catch (Exception exp)
+            {
+                return exp.Message;
+            }
+
+            return CheckProcessAndSetReturnValue(fullFileName, expectedExitCode, appProcessID);
+        }
+
+
+        private static string CheckProcessAndSetReturnValue(string fullFileName, int expectedExitCode, Process appProcessID)
+        {
+            if (appProcessID.Id == 0)
+            {
+                return string.Format("File '{0}' could not be started", fullFileName);
+            }
+            else
+            {
+                while (!appProcessID.HasExited)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+
+                if (appProcessID.ExitCode == expectedExitCode)
+                {
+                    return bool.TrueString;
+                }
+                Console.WriteLine(string.Format("Exit Code from app '{0}' is {1}", fullFileName, appProcessID.ExitCode));
+                return string.Format("Problems running  '{0}'. Returned {1} exit code", fullFileName, appProcessID.ExitCode);
+            }
+        }
+    }
+}
