@@ -1,4 +1,3 @@
-using AppBuilderUtilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
