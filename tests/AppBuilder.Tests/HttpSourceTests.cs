@@ -123,6 +123,16 @@ namespace AppBuilder
             Assert.Contains("no download required", messages);
             PopulateAll(true, out messages);
             Assert.Contains("download forced by calling argument", messages);
+
+            // a zip that cannot be extracted is downloaded again next time
+            using (HttpClient client = new HttpClient())
+            {
+                client.PutAsync($"http://127.0.0.1:{port}/{Bucket}/{top}/1.0/package%2064bit.zip", new ByteArrayContent(new byte[] { 1, 2, 3 })).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+            }
+            PopulateAll(true, out messages);
+            Assert.Contains("Error with file", messages);
+            PopulateAll(false, out messages);
+            Assert.Contains("file 'awslastMod.txt' is missing", messages);
         }
 
         [Fact]

@@ -119,7 +119,7 @@ namespace AppBuilder
         [Fact]
         public void PopulateAllComponents_FromFolder_FillsLocalFolderAndReturnsPairs()
         {
-            mgr.LoadXmlLists(WriteFolderSettings(morePreCompiles:
+            mgr.LoadXmlLists(WriteFolderSettings("deleteFileInFinalDestPerMaskCSV=\"*.log\"",
                 "<PRECOMPILE description=\"OtherFeature\" topFolder=\"Other\" finalDestDirIndexZeroBased=\"0\" feature=\"reports\" />"
                 + "<PRECOMPILE description=\"NotInstalled\" topFolder=\"Other\" finalDestDirIndexZeroBased=\"0\" feature=\"core\" skipWholeProcessWhenInstalling=\"true\" />"), "", false);
             string messages = "\0";
@@ -195,6 +195,13 @@ namespace AppBuilder
             Assert.Equal("content", File.ReadAllText(Path.Combine(final, "app.dll")));
             mgr.PopulateLocalAndFinalDestFolder(mgr.PreCompileObjs[0], "core", true, false, false, ref pairs, ref info, ";");
             Assert.Equal("new", File.ReadAllText(Path.Combine(final, "app.dll")));
+
+            // a copy that fails is reported
+            using (new FileStream(Path.Combine(final, "app.dll"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                mgr.PopulateLocalAndFinalDestFolder(mgr.PreCompileObjs[0], "core", false, false, false, ref pairs, ref info, ";");
+            }
+            Assert.Contains(info, line => line.Contains("Error with file"));
         }
 
         [Fact]

@@ -118,9 +118,10 @@ namespace AppBuilder
             Assert.Contains("missing.txt", StringFunctions.GetAllTextFromFile(Path.Combine(root, "missing.txt")));
             Assert.Equal(new Dictionary<string, string> { { "Server", "db1" }, { "InstallDir", "C:\\App" } }, StringFunctions.ReadIniFileIntoDic(text));
 
-            string page = WriteFile("content.txt", "!define OtherVar {other}\n!define DbName {Stellar}\n");
+            string page = WriteFile("content.txt", "!define OtherVar {other}\n!define DbName {Stellar}\n!define Bare (value)\n");
             Assert.Equal("Stellar", StringFunctions.ReadFitNesseVariable(page, "DbName"));
             Assert.Equal(string.Empty, StringFunctions.ReadFitNesseVariable(page, "Missing"));
+            Assert.Equal(string.Empty, StringFunctions.ReadFitNesseVariable(page, "Bare"));
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace AppBuilder
                 }
             }
 
-            if (matches == null)
+            if (matches == null || matches.Count == 0)
             {
                 return string.Empty;
             }

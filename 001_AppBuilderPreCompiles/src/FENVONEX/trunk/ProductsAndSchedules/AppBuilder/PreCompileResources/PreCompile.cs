@@ -405,7 +405,7 @@ namespace AppBuilder
                 }
 
                 // See if one or more files need to be deleted in the final destination folder
-                if (!string.IsNullOrEmpty(preComp.DeleteFileInFinalDestPerMaskCSV))
+                if (!string.IsNullOrEmpty(preComp.DeleteFileInFinalDestPerMaskCSV) && Directory.Exists(currentFinalDest))
                 {
                     string[] listOfMasks = preComp.DeleteFileInFinalDestPerMaskCSV.Split(';');
                     foreach (var currIndividualMask in listOfMasks)
@@ -427,6 +427,7 @@ namespace AppBuilder
                 retInfoOnePreCompile.Add(string.Format("{0}files copied to '{1}'", indent, currentFinalDest));
                     
             }
+            retInfoOnePreCompile.AddRange(copiedFilesLineItems);
 
         }
 
@@ -772,6 +773,8 @@ namespace AppBuilder
             {
                 retInfoUnzip.Add(String.Format("{0}Error with file '{1}'", indent, fileFullName));
                 retInfoUnzip.Add(indent + excep.Message);
+                // the date marker was updated before extracting: remove it so the zip is downloaded again
+                FileFolderFunctions.DeleteFileIfExists(Path.Combine(destDir, dateTimeMarkerShortFileName));
             }
         }
 
