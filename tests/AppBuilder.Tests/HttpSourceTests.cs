@@ -73,8 +73,13 @@ namespace AppBuilder
             {
                 writer.Write(entryName);
             }
+            PutObject(client, key, zip.ToArray());
+        }
+
+        private void PutObject(HttpClient client, string key, byte[] content)
+        {
             string url = $"http://127.0.0.1:{port}/{Bucket}/{top}/1.0/{Uri.EscapeDataString(key)}";
-            client.PutAsync(url, new ByteArrayContent(zip.ToArray())).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+            client.PutAsync(url, new ByteArrayContent(content)).GetAwaiter().GetResult().EnsureSuccessStatusCode();
         }
 
         private string WriteSettings()
@@ -127,7 +132,7 @@ namespace AppBuilder
             // a zip that cannot be extracted is downloaded again next time
             using (HttpClient client = new HttpClient())
             {
-                client.PutAsync($"http://127.0.0.1:{port}/{Bucket}/{top}/1.0/package%2064bit.zip", new ByteArrayContent(new byte[] { 1, 2, 3 })).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                PutObject(client, "package 64bit.zip", new byte[] { 1, 2, 3 });
             }
             PopulateAll(true, out messages);
             Assert.Contains("Error with file", messages);
