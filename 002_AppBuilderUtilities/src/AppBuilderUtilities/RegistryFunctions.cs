@@ -19,20 +19,20 @@ namespace AppBuilder
                 if (key != null)
                 {
                     var subkeyNames = key.GetSubKeyNames();
-                    foreach (var row in subkeyNames)
+                    foreach (var subKeyName in subkeyNames)
                     {
-                        RegistryKey subKey = key.OpenSubKey(row, false);
+                        RegistryKey subKey = key.OpenSubKey(subKeyName, false);
                         if (subKey != null)
                         {
                             try
                             {
-                                string versionDisplayName = subKey.GetValueNames().Contains("DisplayName") ? subKey.GetValue("DisplayName").ToString() : string.Empty;
-                                if (!string.IsNullOrEmpty(versionDisplayName))
+                                string displayName = subKey.GetValueNames().Contains("DisplayName") ? subKey.GetValue("DisplayName").ToString() : string.Empty;
+                                if (!string.IsNullOrEmpty(displayName))
                                 {
-                                    if (versionDisplayName == keyValue)
+                                    if (displayName == keyValue)
                                     {
                                         installLocation = subKey.GetValue("InstallLocation").ToString();
-                                        GUID = row;
+                                        GUID = subKeyName;
                                     }
                                 }
                             }
@@ -58,17 +58,17 @@ namespace AppBuilder
                 if (key != null)
                 {
                     var subkeyNames = key.GetSubKeyNames();
-                    foreach (var row in subkeyNames)
+                    foreach (var subKeyName in subkeyNames)
                     {
-                        RegistryKey subKey = key.OpenSubKey(row, false);
+                        RegistryKey subKey = key.OpenSubKey(subKeyName, false);
                         if (subKey != null)
                         {
                             try
                             {
-                                string versionDisplayName = subKey.GetValueNames().Contains("DisplayName") ? subKey.GetValue("DisplayName").ToString() : string.Empty;
-                                if (!string.IsNullOrEmpty(versionDisplayName))
+                                string displayName = subKey.GetValueNames().Contains("DisplayName") ? subKey.GetValue("DisplayName").ToString() : string.Empty;
+                                if (!string.IsNullOrEmpty(displayName))
                                 {
-                                    if (versionDisplayName == keyValue)
+                                    if (displayName == keyValue)
                                     {
                                         installLocation = subKey.GetValue("InstallLocation").ToString();
                                     }
@@ -88,7 +88,7 @@ namespace AppBuilder
         /// <summary>   Scan registry for installed programs </summary>
         public string ScanRegistry_StellarInstance()
         {
-            string bla = string.Empty;
+            string guidAndVersion = string.Empty;
             RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
 
             using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
@@ -97,21 +97,21 @@ namespace AppBuilder
                 if (key != null)
                 {
                     var subkeyNames = key.GetSubKeyNames();
-                    foreach (var row in subkeyNames)
+                    foreach (var subKeyName in subkeyNames)
                     {
-                        RegistryKey subKey = key.OpenSubKey(row, false);
+                        RegistryKey subKey = key.OpenSubKey(subKeyName, false);
                         if (subKey != null)
                         {
                             try
                             {
                                 string[] subKeyValues = subKey.GetValueNames();
-                                string presentationName = subKeyValues.Contains("DisplayName") ? subKey.GetValue("DisplayName").ToString() : string.Empty;
-                                if (!string.IsNullOrEmpty(presentationName))
+                                string displayName = subKeyValues.Contains("DisplayName") ? subKey.GetValue("DisplayName").ToString() : string.Empty;
+                                if (!string.IsNullOrEmpty(displayName))
                                 {
-                                    if (presentationName == "Stellar")
+                                    if (displayName == "Stellar")
                                     {
-                                        string versionDisplayName = subKeyValues.Contains("DisplayVersion") ? subKey.GetValue("DisplayVersion").ToString() : string.Empty;
-                                        bla = row + "|" + versionDisplayName;
+                                        string displayVersion = subKeyValues.Contains("DisplayVersion") ? subKey.GetValue("DisplayVersion").ToString() : string.Empty;
+                                        guidAndVersion = subKeyName + "|" + displayVersion;
                                     }
                                 }
                             }
@@ -123,7 +123,7 @@ namespace AppBuilder
                 }
             }
 
-            return bla;
+            return guidAndVersion;
         }
 
         public static List<RegistryKey> ScanReg(RegistryView registryView, string fileNameInInstallLocation)
@@ -137,22 +137,22 @@ namespace AppBuilder
                 if (key != null)
                 {
                     var subkeyNames = key.GetSubKeyNames();
-                    foreach (var row in subkeyNames)
+                    foreach (var subKeyName in subkeyNames)
                     {
-                        RegistryKey subKey = key.OpenSubKey(row, false);
+                        RegistryKey subKey = key.OpenSubKey(subKeyName, false);
                         if (subKey != null)
                         {
                             try
                             {
-                                var tableColValues = subKey.GetValueNames();
-                                if (tableColValues.Contains("InstallLocation"))
+                                var subKeyValues = subKey.GetValueNames();
+                                if (subKeyValues.Contains("InstallLocation"))
                                 {
                                     string installLocation = subKey.GetValue("InstallLocation").ToString();
                                     if (Directory.Exists(installLocation) && File.Exists(Path.Combine(installLocation, fileNameInInstallLocation)))
                                     {
                                         Console.WriteLine(installLocation);
                                         registryKeys.Add(subKey);
-                                        if (tableColValues.Contains("UninstallString"))
+                                        if (subKeyValues.Contains("UninstallString"))
                                         {
                                             Console.WriteLine(subKey.GetValue("UninstallString").ToString());
                                         }
@@ -183,7 +183,7 @@ namespace AppBuilder
                     foreach (string instanceName in instanceNames.GetValueNames())
                     {
                         //default instance will be MSSQLSERVER
-                        string instance = instanceName.Substring(instanceName.IndexOf(Convert.ToChar(".")) + 1);
+                        string instance = instanceName.Substring(instanceName.IndexOf('.') + 1);
                         instances.Add($@"{Environment.MachineName}\{instance}");
                     }
                 }
