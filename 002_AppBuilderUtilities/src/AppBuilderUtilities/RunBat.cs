@@ -14,39 +14,39 @@ namespace AppBuilder
                 throw new Exception($"File:  {fullFileName} does not exist");
             }
 
-            Process appProcessID;
+            Process appProcess;
             try
             {
-                appProcessID = Process.Start(fullFileName, arguments);
+                appProcess = Process.Start(fullFileName, arguments);
             }
             catch (Exception exp)
             {
                 return exp.Message;
             }
 
-            return CheckProcessAndSetReturnValue(fullFileName, expectedExitCode, appProcessID);
+            return CheckProcessAndSetReturnValue(fullFileName, expectedExitCode, appProcess);
         }
 
 
-        private static string CheckProcessAndSetReturnValue(string fullFileName, int expectedExitCode, Process appProcessID)
+        private static string CheckProcessAndSetReturnValue(string fullFileName, int expectedExitCode, Process appProcess)
         {
-            if (appProcessID.Id == 0)
+            if (appProcess.Id == 0)
             {
                 return string.Format("File '{0}' could not be started", fullFileName);
             }
             else
             {
-                while (!appProcessID.HasExited)
+                while (!appProcess.HasExited)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
 
-                if (appProcessID.ExitCode == expectedExitCode)
+                if (appProcess.ExitCode == expectedExitCode)
                 {
                     return bool.TrueString;
                 }
-                Console.WriteLine(string.Format("Exit Code from app '{0}' is {1}", fullFileName, appProcessID.ExitCode));
-                return string.Format("Problems running  '{0}'. Returned {1} exit code", fullFileName, appProcessID.ExitCode);
+                Console.WriteLine(string.Format("Exit Code from app '{0}' is {1}", fullFileName, appProcess.ExitCode));
+                return string.Format("Problems running  '{0}'. Returned {1} exit code", fullFileName, appProcess.ExitCode);
             }
         }
     }
