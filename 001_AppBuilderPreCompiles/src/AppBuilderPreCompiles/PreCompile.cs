@@ -55,7 +55,6 @@ namespace AppBuilder
 
             StringBuilder retMessage = new StringBuilder();
             retMessage.AppendLine("Reading " + instanceSettingsFullFileName);
-            StringWriter infoWriter = new StringWriter();
             string destinationRoot = string.Empty;
 
             if (String.IsNullOrEmpty(instanceSettingsFullFileName))
@@ -293,7 +292,7 @@ namespace AppBuilder
             {
                 finalDestPath.ActualPath = Path.Combine(Path.GetFullPath(finalDestPath.SettingsRootPath), currDestPath);
             }
-            Console.WriteLine("finalDestPath.ActualPath: " + finalDestPath.ActualPath.ToString());
+            Console.WriteLine("finalDestPath.ActualPath: " + finalDestPath.ActualPath);
         }
 
 
@@ -822,7 +821,7 @@ namespace AppBuilder
                 foreach (string file in files)
                 {
                     File.SetAttributes(file, FileAttributes.Normal);
-                    System.IO.File.Delete(file);
+                    File.Delete(file);
 
                 }
                 Directory.Delete(dirToDelete, true);

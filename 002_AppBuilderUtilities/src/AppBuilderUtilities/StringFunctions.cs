@@ -165,10 +165,7 @@ namespace AppBuilder
                 return string.Empty;
             }
 
-            string newString = string.Empty;
-            newString = RemoveNullChar(sName2Clean, false);
-
-            return newString;
+            return RemoveNullChar(sName2Clean, false);
         }
 
         /// <summary>   Removes the null character. </summary>
