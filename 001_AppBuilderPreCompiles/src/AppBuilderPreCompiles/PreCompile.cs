@@ -620,8 +620,8 @@ namespace AppBuilder
                 // anything over 0 byte might be .zip
                 if (size != 0)
                 {
-                    var object_parts = objectKey.Split('/');
-                    shortFileName = object_parts[object_parts.Length - 1];
+                    var objectKeyParts = objectKey.Split('/');
+                    shortFileName = objectKeyParts[objectKeyParts.Length - 1];
                     string tempFolderForZipFile = @"C:\TempPrecompZip";
                     // Making sure tempFolder is empty
                     DeleteDirectoryRecursively(tempFolderForZipFile);
